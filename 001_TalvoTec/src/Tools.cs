@@ -110,7 +110,7 @@ namespace TalvoTec
             int newestMajorVersion = 0;
             int newestMinorVersion = 0;
             foreach (string key in allKeys)
-                if (Regex.IsMatch(key, k_VersionKeyPattern))
+                if (Regex.IsMatch(key, k_VersionKeyPattern, RegexOptions.IgnoreCase))
                 {
                     string[] splitted = key.Split(new char[] { '-' });
                     if (splitted.Length >= 3)

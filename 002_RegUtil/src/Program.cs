@@ -62,7 +62,7 @@ namespace RegUtil
         {
             var uri = new Uri(Assembly.GetExecutingAssembly().CodeBase);
             string path = uri.LocalPath;
-            return path.Substring(0, path.LastIndexOf("\\") + 1);
+            return path.Substring(0, path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
         }
 
         private static List<RegistryKey> GetAllBricsCADRegKeys()
