@@ -43,7 +43,7 @@ public class ProcessTests
     string Host(string commands, string logMask = null) =>
         Run("CadHost.exe", "TalvoTec.dll sample-drawing.txt", commands, logMask);
 
-    string MakeRegistry(params string[] versions) => Run("/bin/bash", "make-registry.sh \"" + Bin + "\" " + string.Join(" ", versions));
+    string MakeRegistry() => Run("/bin/bash", "make-registry.sh \"" + Bin + "\"");
 
     string Applications(string version) => Path.Combine(_registry, "LocalMachine/software/bricsys/objectdrx", version, "applications");
 
