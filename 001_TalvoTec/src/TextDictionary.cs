@@ -72,7 +72,10 @@ namespace TalvoTec
 
         public void loadFromXml(string filename)
         {
-            loadFromXml(new FileStream(filename, FileMode.Open, FileAccess.Read));
+            using (var fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read))
+            {
+                loadFromXml(fileStream);
+            }
         }
 
         public void setLocale(int localeId)

@@ -100,45 +100,49 @@ namespace TalvoTec
             hk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
             if (hk == null) return null;
-            var evvoliaKey = hk.OpenSubKey(@"Software\Evvolia");
+            using (hk)
+            using (var evvoliaKey = hk.OpenSubKey(@"Software\Evvolia"))
+            {
+                if (evvoliaKey == null) return null;
 
-            if (evvoliaKey == null) return null;
-
-            // Выбирается ключ самой новой установленной версии CAE Evvolia
-            string[] allKeys = evvoliaKey.GetSubKeyNames();
-            string newestFVKey = "";
-            int newestMajorVersion = 0;
-            int newestMinorVersion = 0;
-            foreach (string key in allKeys)
-                if (Regex.IsMatch(key, k_VersionKeyPattern, RegexOptions.IgnoreCase))
-                {
-                    string[] splitted = key.Split(new char[] { '-' });
-                    if (splitted.Length >= 3)
+                // Выбирается ключ самой новой установленной версии CAE Evvolia
+                string[] allKeys = evvoliaKey.GetSubKeyNames();
+                string newestFVKey = "";
+                int newestMajorVersion = 0;
+                int newestMinorVersion = 0;
+                foreach (string key in allKeys)
+                    if (Regex.IsMatch(key, k_VersionKeyPattern, RegexOptions.IgnoreCase))
                     {
-                        string[] splittedVersion = splitted[2].Split(new char[] { '.' });
-                        int  majorVersion = int.Parse(splittedVersion[0]);
-                        int  minorVersion = splittedVersion.Length > 1 ? int.Parse(splittedVersion[1]) : 0;
-                        if (majorVersion > newestMajorVersion)
+                        string[] splitted = key.Split(new char[] { '-' });
+                        if (splitted.Length >= 3)
                         {
-                            newestMajorVersion = majorVersion;
-                            newestMinorVersion = minorVersion;
-                            newestFVKey = key;
-                        }
-                        else if (majorVersion == newestMajorVersion && minorVersion > newestMinorVersion)
-                        {
-                            newestMinorVersion = minorVersion;
-                            newestFVKey = key;
+                            string[] splittedVersion = splitted[2].Split(new char[] { '.' });
+                            int  majorVersion = int.Parse(splittedVersion[0]);
+                            int  minorVersion = splittedVersion.Length > 1 ? int.Parse(splittedVersion[1]) : 0;
+                            if (majorVersion > newestMajorVersion)
+                            {
+                                newestMajorVersion = majorVersion;
+                                newestMinorVersion = minorVersion;
+                                newestFVKey = key;
+                            }
+                            else if (majorVersion == newestMajorVersion && minorVersion > newestMinorVersion)
+                            {
+                                newestMinorVersion = minorVersion;
+                                newestFVKey = key;
+                            }
                         }
                     }
+                if (newestFVKey == "")
+                    return null;
+
+                using (var fvKey = evvoliaKey.OpenSubKey(newestFVKey))
+                {
+                    if (fvKey == null)
+                        return null;
+
+                    return fvKey.GetValue("Preprocessor") as string;
                 }
-            if (newestFVKey == "")
-                return null;
-
-            var fvKey = evvoliaKey.OpenSubKey(newestFVKey);
-            if (fvKey == null)
-                return null;
-
-            return fvKey.GetValue("Preprocessor") as string;
+            }
         }
 
         public static string GetResourceString(string id)
@@ -174,6 +178,6 @@ namespace TalvoTec
             }
         }
 
-        private const string k_VersionKeyPattern = @"^CAE-Evvolia(-\d+\.?\d+)?$";
+        private const string k_VersionKeyPattern = @"^CAE-Evvolia(-\d+(\.\d+)?)?$";
     }
 }
