@@ -9,7 +9,7 @@ namespace TalvoTec
 {
     public class Tools
     {
-        public static readonly nanoCAD.Application acadApp = (HostMgd.ApplicationServices.Application.AcadApplication as nanoCAD.Application);
+        public static readonly nanoCAD.Application acadApp = HostMgd.ApplicationServices.Application.AcadApplication as nanoCAD.Application;
 
         static TextDictionary _dictionary;
 
@@ -50,20 +50,16 @@ namespace TalvoTec
 
                 foreach (ObjectId objectId in objectArray)
                 {
-                    DBObject selectedObject = transaction.GetObject(objectId, Teigha.DatabaseServices.OpenMode.ForRead);
+                    DBObject selectedObject = transaction.GetObject(objectId, OpenMode.ForRead);
 
                     if (selectedObject is Solid3d || selectedObject is Region || selectedObject is Body)
                     {
                         selectedEntities.Add(selectedObject);
 
                     }
-                    else if (selectedObject is BlockReference)
+                    else if (selectedObject is BlockReference blockReference)
                     {
-                        var blockReference = selectedObject as BlockReference;
-                        if (blockReference != null)
-                        {
-                            ExtractEntitiesFromBlock(blockReference, transaction, selectedEntities);
-                        }
+                        ExtractEntitiesFromBlock(blockReference, transaction, selectedEntities);
                     }
                 }
 
@@ -96,8 +92,7 @@ namespace TalvoTec
 
         public static string GetEvvoliaPreprocessorPath()
         {
-            RegistryKey hk;
-            hk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            RegistryKey hk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
             if (hk == null) return null;
             using (hk)
@@ -163,12 +158,12 @@ namespace TalvoTec
         }
 
         // Work with blocks
-        private static void ExtractEntitiesFromBlock(BlockReference br, Teigha.DatabaseServices.Transaction transaction, DBObjectCollection outEntities)
+        private static void ExtractEntitiesFromBlock(BlockReference br, Transaction transaction, DBObjectCollection outEntities)
         {
-            var blRecord = transaction.GetObject(br.BlockTableRecord, Teigha.DatabaseServices.OpenMode.ForRead) as BlockTableRecord;
+            var blRecord = transaction.GetObject(br.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
             foreach (ObjectId id in blRecord)
             {
-                DBObject obj = transaction.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead);
+                DBObject obj = transaction.GetObject(id, OpenMode.ForRead);
                 if (obj is Solid3d || obj is Region || obj is Body)
                 {
                     Entity entity = obj.Clone() as Entity;
